@@ -1,0 +1,9 @@
+namespace Server.Network
+{
+    public class APIServer
+    {
+        public APIServer()
+        {
+        }
+    }
+}

@@ -1,0 +1,172 @@
+using Shared.Common;
+using Velopack;
+using Velopack.Sources;
+using Microsoft.Extensions.Logging;
+
+using NuGet.Versioning;
+using Shared.Common.Enums;
+using Shared.Interfaces;
+
+namespace Server.Services
+{
+    public class UpdateDownloaderService
+    {
+        IAppHelperService _appHelperService;
+
+        ILogger<UpdateDownloaderService> _logger;
+
+        public UpdateDownloaderService(IAppHelperService appHelperService,
+            ILogger<UpdateDownloaderService> logger)
+        {
+            _appHelperService = appHelperService;
+            _logger = logger;
+        }
+
+        Dictionary<ApplicationType, IUpdateSource> _localSources = new();
+        Dictionary<ApplicationType, IUpdateSource> _remoteSources = new();
+
+        string _baseUrl = "https://releases.updates.example";
+
+
+
+        public async Task<bool> CheckForUpdatesAsync(ApplicationType app, CancellationToken cancellationToken)
+        {
+            var update = await GetLastestUpdate(app, cancellationToken);
+            return update != null;
+        }
+
+
+        string GetAppUpdateDirectory(ApplicationType applicationType)
+        {
+            var app_directory = Path.Join(_appHelperService.UpdatesDirectory, applicationType.ToString());
+            if (!Directory.Exists(app_directory))
+            {
+                Directory.CreateDirectory(app_directory);
+            }
+            return app_directory;
+        }
+
+
+        IUpdateSource GetLocalSource(ApplicationType applicationType)
+        {
+            if (_localSources.TryGetValue(applicationType, out var source))
+            {
+                return source;
+            }
+            var localUpdateFeed = new SimpleFileSource(new DirectoryInfo(GetAppUpdateDirectory(applicationType)));
+            _localSources[applicationType] = localUpdateFeed;
+            return _localSources[applicationType];
+        }
+
+
+        IUpdateSource GetRemoteSource(ApplicationType app)
+        {
+            var updateUrl = _baseUrl + "/" + app.ToString();
+            if (_remoteSources.TryGetValue(app, out var source))
+            {
+                return source;
+            }
+
+            _remoteSources[app] = new SimpleWebSource(updateUrl);
+            return _remoteSources[app];
+        }
+
+        private async Task<VelopackAsset> GetRemoteUpdateInfo(ApplicationType app, CancellationToken cancellationToken)
+        {
+            var applicationName = app.ToString();
+
+            var remoteSource = GetRemoteSource(app);
+
+            var remoteFeed = await remoteSource.GetReleaseFeed(_logger, VelopackRuntimeInfo.GetOsShortName(VelopackRuntimeInfo.SystemOs));
+
+            var lastRemoteUpdate = remoteFeed.Assets.Where(r => r.Type == VelopackAssetType.Full).MaxBy(x => x.Version);
+
+            return lastRemoteUpdate;
+        }
+
+
+        private async Task<VelopackAsset> GetLocalUpdateInfo(ApplicationType app, CancellationToken cancellationToken)
+        {
+            var localSource = GetLocalSource(app);
+
+            var localFeed = await localSource.GetReleaseFeed(Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance, VelopackRuntimeInfo.GetOsShortName(VelopackRuntimeInfo.SystemOs));
+
+            var lastLocalUpdate = localFeed.Assets.Where(r => r.Type == VelopackAssetType.Full).MaxBy(x => x.Version);
+
+            return lastLocalUpdate;
+        }
+
+
+
+
+        private async Task<VelopackAsset?> GetLastestUpdate(ApplicationType app, CancellationToken cancellationToken)
+        {
+            var lastRemoteUpdate = await GetRemoteUpdateInfo(app, cancellationToken);
+            var lastLocalUpdate = await GetLocalUpdateInfo(app, cancellationToken);
+            if (lastRemoteUpdate == null)
+            {
+                return null;
+            }
+            if (lastLocalUpdate == null)
+            {
+                return lastRemoteUpdate;
+            }
+            if (lastRemoteUpdate.Version > lastLocalUpdate.Version)
+            {
+                return lastRemoteUpdate;
+            }
+            return null;
+        }
+
+        public async Task DownloadUpdatesAsync(ApplicationType applicationType,
+            CancellationToken cancellationToken)
+        {
+            var latestUpdate = await GetLastestUpdate(applicationType, cancellationToken);
+            if (latestUpdate == null)
+            {
+                return;
+            }
+
+            var packageDirectory = GetAppUpdateDirectory(applicationType);
+
+            var completeFile = Path.Combine(packageDirectory, Path.GetFileName(latestUpdate.FileName));
+            var incompleteFile = completeFile + ".partial";
+            File.Delete(incompleteFile);
+            var remoteSource = GetRemoteSource(applicationType);
+            await remoteSource.DownloadReleaseEntry(_logger, latestUpdate, incompleteFile, progress => { });
+
+            _logger.LogInformation("Verifying package checksum...");
+            VerifyPackageChecksum(latestUpdate, incompleteFile);
+            File.Move(incompleteFile, completeFile, true);
+        }
+
+
+        protected void VerifyPackageChecksum(VelopackAsset release, string filePath)
+        {
+            var fileInfo = new FileInfo(filePath);
+            if (!fileInfo.Exists)
+                throw new FileNotFoundException("File doesn't exist", fileInfo.FullName);
+            if (fileInfo.Length != release.Size)
+                throw new IOException($"Size doesn't match ({fileInfo.Length} != {release.Size}). File: {fileInfo.FullName}");
+
+            var hash = CalculateFileSHA256(fileInfo.FullName);
+            if (!hash.Equals(release.SHA256, StringComparison.Ordinal))
+                throw new IOException($"SHA256 doesn't match ({release.SHA256} != {hash}). File: {fileInfo.FullName}");
+
+        }
+
+
+
+        private string CalculateFileSHA256(string filePath)
+        {
+            using (var sha256 = System.Security.Cryptography.SHA256.Create())
+            {
+                using (var stream = File.OpenRead(filePath))
+                {
+                    var hashBytes = sha256.ComputeHash(stream);
+                    return BitConverter.ToString(hashBytes).Replace("-", string.Empty);
+                }
+            }
+        }
+    }
+}
