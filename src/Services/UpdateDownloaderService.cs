@@ -1,6 +1,7 @@
 using Shared.Common;
 using Velopack;
 using Velopack.Sources;
+using Velopack.Logging;
 using Microsoft.Extensions.Logging;
 
 using NuGet.Versioning;
@@ -15,11 +16,15 @@ namespace Server.Services
 
         ILogger<UpdateDownloaderService> _logger;
 
+        IVelopackLogger _velopackLogger;
+
         public UpdateDownloaderService(IAppHelperService appHelperService,
-            ILogger<UpdateDownloaderService> logger)
+            ILogger<UpdateDownloaderService> logger, IConfiguration configuration)
         {
             _appHelperService = appHelperService;
             _logger = logger;
+            _velopackLogger = new VelopackLogger(logger);
+            _baseUrl = configuration["UpdatesUrl"] ?? _baseUrl;
         }
 
         Dictionary<ApplicationType, IUpdateSource> _localSources = new();
@@ -77,7 +82,7 @@ namespace Server.Services
 
             var remoteSource = GetRemoteSource(app);
 
-            var remoteFeed = await remoteSource.GetReleaseFeed(_logger, VelopackRuntimeInfo.GetOsShortName(VelopackRuntimeInfo.SystemOs));
+            var remoteFeed = await remoteSource.GetReleaseFeed(_velopackLogger, applicationName, VelopackRuntimeInfo.GetOsShortName(VelopackRuntimeInfo.SystemOs));
 
             var lastRemoteUpdate = remoteFeed.Assets.Where(r => r.Type == VelopackAssetType.Full).MaxBy(x => x.Version);
 
@@ -89,7 +94,7 @@ namespace Server.Services
         {
             var localSource = GetLocalSource(app);
 
-            var localFeed = await localSource.GetReleaseFeed(Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance, VelopackRuntimeInfo.GetOsShortName(VelopackRuntimeInfo.SystemOs));
+            var localFeed = await localSource.GetReleaseFeed(NullVelopackLogger.Instance, app.ToString(), VelopackRuntimeInfo.GetOsShortName(VelopackRuntimeInfo.SystemOs));
 
             var lastLocalUpdate = localFeed.Assets.Where(r => r.Type == VelopackAssetType.Full).MaxBy(x => x.Version);
 
@@ -133,7 +138,7 @@ namespace Server.Services
             var incompleteFile = completeFile + ".partial";
             File.Delete(incompleteFile);
             var remoteSource = GetRemoteSource(applicationType);
-            await remoteSource.DownloadReleaseEntry(_logger, latestUpdate, incompleteFile, progress => { });
+            await remoteSource.DownloadReleaseEntry(_velopackLogger, latestUpdate, incompleteFile, progress => { });
 
             _logger.LogInformation("Verifying package checksum...");
             VerifyPackageChecksum(latestUpdate, incompleteFile);
@@ -166,6 +171,22 @@ namespace Server.Services
                     var hashBytes = sha256.ComputeHash(stream);
                     return BitConverter.ToString(hashBytes).Replace("-", string.Empty);
                 }
+            }
+        }
+
+
+        class VelopackLogger : IVelopackLogger
+        {
+            ILogger _logger;
+
+            public VelopackLogger(ILogger logger)
+            {
+                _logger = logger;
+            }
+
+            public void Log(VelopackLogLevel logLevel, string? message, Exception? exception)
+            {
+                _logger.Log((LogLevel)logLevel, exception, message);
             }
         }
     }

@@ -1,0 +1,7 @@
+namespace Shared.Interfaces
+{
+    public interface IAppHelperService
+    {
+        string UpdatesDirectory { get; }
+    }
+}
