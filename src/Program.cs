@@ -7,6 +7,7 @@ var builder = WebApplication.CreateBuilder(args);
 
 builder.Services.AddSingleton<IAppHelperService, AppHelperService>();
 builder.Services.AddSingleton<UpdateDownloaderService>();
+builder.Services.AddAuthentication().AddJwtBearer();
 builder.Services.AddAuthorization(options =>
 {
     options.AddPolicy(nameof(LoginRequirement), policy => policy.AddRequirements(new LoginRequirement()));

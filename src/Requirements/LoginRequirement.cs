@@ -14,7 +14,10 @@ namespace Server.Requirements
         protected override async Task HandleRequirementAsync(AuthorizationHandlerContext context, LoginRequirement requirement, HubInvocationContext resource)
         {
             Console.WriteLine("LoginRequirement");
-            context.Succeed(requirement);
+            if (context.User.Identity?.IsAuthenticated == true)
+            {
+                context.Succeed(requirement);
+            }
             await Task.CompletedTask;
         }
     }

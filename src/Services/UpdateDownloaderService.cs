@@ -138,7 +138,7 @@ namespace Server.Services
             var incompleteFile = completeFile + ".partial";
             File.Delete(incompleteFile);
             var remoteSource = GetRemoteSource(applicationType);
-            await remoteSource.DownloadReleaseEntry(_velopackLogger, latestUpdate, incompleteFile, progress => { });
+            await remoteSource.DownloadReleaseEntry(_velopackLogger, latestUpdate, incompleteFile, progress => { }, cancellationToken);
 
             _logger.LogInformation("Verifying package checksum...");
             VerifyPackageChecksum(latestUpdate, incompleteFile);

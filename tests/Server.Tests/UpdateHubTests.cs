@@ -7,6 +7,8 @@ using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.FileProviders;
+using Microsoft.IdentityModel.JsonWebTokens;
+using Microsoft.IdentityModel.Tokens;
 using Shared.Common.Enums;
 using Velopack;
 using Xunit;
@@ -17,6 +19,16 @@ namespace Server.Tests
     public class UpdateHubTests : IAsyncDisposable
     {
         static readonly string Channel = VelopackRuntimeInfo.GetOsShortName(VelopackRuntimeInfo.SystemOs);
+
+        static readonly byte[] SigningKey = RandomNumberGenerator.GetBytes(32);
+
+        // A token as a sign-in service would issue it to a logged-in user.
+        string? _accessToken = new JsonWebTokenHandler().CreateToken(new SecurityTokenDescriptor
+        {
+            Issuer = "tests",
+            Audience = "api",
+            SigningCredentials = new SigningCredentials(new SymmetricSecurityKey(SigningKey), SecurityAlgorithms.HmacSha256),
+        });
 
         readonly string _root = Directory.CreateTempSubdirectory().FullName;
         readonly WebApplication _feedServer = WebApplication.Create();
@@ -53,22 +65,15 @@ namespace Server.Tests
         }
 
         [Fact]
-        public async Task HubCallsRunLoginRequirement()
+        public async Task HubRefusesCallsWithoutLogin()
         {
-            var hub = await ConnectAsync(Release("1.0.0"));
-            var output = new StringWriter();
-            var console = Console.Out;
-            Console.SetOut(TextWriter.Synchronized(output));
-            try
-            {
-                await hub.InvokeAsync<bool>("CheckForUpdates", ApplicationType.Client);
-            }
-            finally
-            {
-                Console.SetOut(console);
-            }
+            _accessToken = null;
+            var hub = await ConnectAsync(Release("1.1.0"));
 
-            Assert.Contains("LoginRequirement", output.ToString());
+            var refused = await Assert.ThrowsAsync<HubException>(() => hub.InvokeAsync<bool>("CheckForUpdates", ApplicationType.Client));
+            Assert.Contains("unauthorized", refused.Message);
+            await Assert.ThrowsAsync<HubException>(() => hub.InvokeAsync("DownloadUpdates", ApplicationType.Client));
+            Assert.False(Directory.Exists(ClientUpdates));
         }
 
         [Theory]
@@ -117,10 +122,18 @@ namespace Server.Tests
 
             _factory = new WebApplicationFactory<Program>().WithWebHostBuilder(builder => builder
                 .UseSetting("UpdatesUrl", _feedServer.Urls.First())
-                .UseSetting("UpdatesDirectory", Path.Join(_root, "updates")));
+                .UseSetting("UpdatesDirectory", Path.Join(_root, "updates"))
+                .UseSetting("Authentication:Schemes:Bearer:ValidIssuer", "tests")
+                .UseSetting("Authentication:Schemes:Bearer:ValidAudience", "api")
+                .UseSetting("Authentication:Schemes:Bearer:SigningKeys:0:Issuer", "tests")
+                .UseSetting("Authentication:Schemes:Bearer:SigningKeys:0:Value", Convert.ToBase64String(SigningKey)));
             var server = _factory.Server;
             var hub = new HubConnectionBuilder()
-                .WithUrl(new Uri(server.BaseAddress, "api"), HttpTransportType.LongPolling, options => options.HttpMessageHandlerFactory = _ => server.CreateHandler())
+                .WithUrl(new Uri(server.BaseAddress, "api"), HttpTransportType.LongPolling, options =>
+                {
+                    options.HttpMessageHandlerFactory = _ => server.CreateHandler();
+                    options.AccessTokenProvider = () => Task.FromResult(_accessToken);
+                })
                 .Build();
             await hub.StartAsync();
             return hub;
