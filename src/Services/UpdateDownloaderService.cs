@@ -36,19 +36,19 @@ namespace Server.Services
 
         public async Task<bool> CheckForUpdatesAsync(ApplicationType app, CancellationToken cancellationToken)
         {
-            var update = await GetLastestUpdate(app, cancellationToken);
+            var update = await GetLatestUpdate(app, cancellationToken);
             return update != null;
         }
 
 
         string GetAppUpdateDirectory(ApplicationType applicationType)
         {
-            var app_directory = Path.Join(_appHelperService.UpdatesDirectory, applicationType.ToString());
-            if (!Directory.Exists(app_directory))
+            var appDirectory = Path.Join(_appHelperService.UpdatesDirectory, applicationType.ToString());
+            if (!Directory.Exists(appDirectory))
             {
-                Directory.CreateDirectory(app_directory);
+                Directory.CreateDirectory(appDirectory);
             }
-            return app_directory;
+            return appDirectory;
         }
 
 
@@ -104,7 +104,7 @@ namespace Server.Services
 
 
 
-        private async Task<VelopackAsset?> GetLastestUpdate(ApplicationType app, CancellationToken cancellationToken)
+        private async Task<VelopackAsset?> GetLatestUpdate(ApplicationType app, CancellationToken cancellationToken)
         {
             var lastRemoteUpdate = await GetRemoteUpdateInfo(app, cancellationToken);
             var lastLocalUpdate = await GetLocalUpdateInfo(app, cancellationToken);
@@ -126,7 +126,7 @@ namespace Server.Services
         public async Task DownloadUpdatesAsync(ApplicationType applicationType,
             CancellationToken cancellationToken)
         {
-            var latestUpdate = await GetLastestUpdate(applicationType, cancellationToken);
+            var latestUpdate = await GetLatestUpdate(applicationType, cancellationToken);
             if (latestUpdate == null)
             {
                 return;
