@@ -58,8 +58,7 @@ namespace Server.Services
             {
                 return source;
             }
-            var localUpdateFeed = new SimpleFileSource(new DirectoryInfo(GetAppUpdateDirectory(applicationType)));
-            _localSources[applicationType] = localUpdateFeed;
+            _localSources[applicationType] = new SimpleFileSource(new DirectoryInfo(GetAppUpdateDirectory(applicationType)));
             return _localSources[applicationType];
         }
 
